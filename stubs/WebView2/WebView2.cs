@@ -2,7 +2,8 @@
  * Stand-in for the WebView2 SDK and runtime, for machines without the browser engine (Linux under
  * Mono). It is not a browser: it holds only what src/NorthlightCup.cs uses. The installed runtime's
  * version comes from the WEBVIEW2_RUNTIME_VERSION setting; Navigate resolves addresses through
- * the host mapping and the control draws the loaded address.
+ * the host mapping and the control draws the loaded address. No page script runs, so the public
+ * calls under "Page side" let a caller act as the page and raise the events the page would.
  * On Windows the real Microsoft.Web.WebView2 package is used instead.
  */
 using System;
@@ -115,6 +116,76 @@ namespace Microsoft.Web.WebView2.Core
             string folder;
             if (!Uri.TryCreate(uri, UriKind.Absolute, out address) || address.Scheme != Uri.UriSchemeHttps || !folders.TryGetValue(address.Host, out folder)) { return null; }
             return Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath).TrimStart('/'));
+        }
+
+        // Page side: the response the page gets, or null where the runtime would fetch it itself.
+        public CoreWebView2WebResourceResponse Request(string uri)
+        {
+            if (filters.Exists(f => Regex.IsMatch(uri, f)))
+            {
+                var e = new CoreWebView2WebResourceRequestedEventArgs { Request = new CoreWebView2WebResourceRequest { Uri = uri } };
+                WebResourceRequested?.Invoke(this, e);
+                if (e.Response != null) { return e.Response; }
+            }
+            string file = Map(uri);
+            return File.Exists(file) ? new CoreWebView2WebResourceResponse { Content = File.OpenRead(file), StatusCode = 200, ReasonPhrase = "OK" } : null;
+        }
+
+        // Page side: true when the frame navigates.
+        public bool NavigateFrame(string uri)
+        {
+            var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
+            FrameNavigationStarting?.Invoke(this, e);
+            return !e.Cancel;
+        }
+
+        // Page side: true when the request was handled, so that the runtime opens no window.
+        public bool OpenWindow()
+        {
+            var e = new CoreWebView2NewWindowRequestedEventArgs();
+            NewWindowRequested?.Invoke(this, e);
+            return e.Handled;
+        }
+
+        // Page side: true when the launch of the external program was cancelled.
+        public bool LaunchExternalUri()
+        {
+            var e = new CoreWebView2LaunchingExternalUriSchemeEventArgs();
+            LaunchingExternalUriScheme?.Invoke(this, e);
+            return e.Cancel;
+        }
+
+        // Page side: the state the handler set.
+        public CoreWebView2PermissionState RequestPermission()
+        {
+            var e = new CoreWebView2PermissionRequestedEventArgs();
+            PermissionRequested?.Invoke(this, e);
+            return e.State;
+        }
+
+        // Page side: the path written, or null when the download was cancelled.
+        public async Task<string> Download(string uri, string suggestedFilePath, byte[] content)
+        {
+            var e = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = new CoreWebView2DownloadOperation { Uri = uri }, ResultFilePath = suggestedFilePath };
+            DownloadStarting?.Invoke(this, e);
+            if (e.Deferral != null) { await e.Deferral.Done.Task; }
+            if (e.Cancel) { return null; }
+            File.WriteAllBytes(e.ResultFilePath, content);
+            return e.ResultFilePath;
+        }
+
+        // Page side: the page enters (true) or leaves full screen.
+        public void SetFullScreenElement(bool value)
+        {
+            if (ContainsFullScreenElement == value) { return; }
+            ContainsFullScreenElement = value;
+            ContainsFullScreenElementChanged?.Invoke(this, null);
+        }
+
+        // Page side: a browser process fails in the given way.
+        public void FailProcess(CoreWebView2ProcessFailedKind kind)
+        {
+            ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = kind });
         }
     }
 
