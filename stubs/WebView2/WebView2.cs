@@ -1,10 +1,6 @@
 /*
- * Stand-in for the WebView2 SDK and runtime, for machines without the browser engine (Linux under
- * Mono). It is not a browser: it holds only what src/NorthlightCup.cs uses. The installed runtime's
- * version comes from the WEBVIEW2_RUNTIME_VERSION setting; Navigate resolves addresses through
- * the host mapping and the control draws the loaded address. No page script runs, so the public
- * calls under "Page side" let a caller act as the page and raise the events the page would.
- * On Windows the real Microsoft.Web.WebView2 package is used instead.
+ * Stand-in for the WebView2 SDK and runtime, which these machines lack; not a browser. It holds only
+ * what src/NorthlightCup.cs uses, and the "Page side" calls through which a caller acts as the page.
  */
 using System;
 using System.Collections.Generic;
@@ -25,13 +21,12 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal int Major;
 
-        // There is no loader DLL to find here.
         public static void SetLoaderDllFolderPath(string folderPath) { }
 
         public static string GetAvailableBrowserVersionString(string browserExecutableFolder, string userDataFolder)
         {
             string version = Environment.GetEnvironmentVariable("WEBVIEW2_RUNTIME_VERSION");
-            if (string.IsNullOrEmpty(version)) { throw new WebView2RuntimeNotFoundException("No WebView2 runtime is installed (WEBVIEW2_RUNTIME_VERSION is not set)."); }
+            if (string.IsNullOrEmpty(version)) { throw new WebView2RuntimeNotFoundException("WEBVIEW2_RUNTIME_VERSION is not set."); }
             return version;
         }
 
@@ -93,7 +88,7 @@ namespace Microsoft.Web.WebView2.Core
             filters.Add("^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$");
         }
 
-        // This stand-in's runtimes below 125 lack request source kinds, as older real runtimes do.
+        // Runtimes below 125 lack request source kinds.
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context, CoreWebView2WebResourceRequestSourceKinds requestSourceKinds)
         {
             if (major < 125) { throw new NotImplementedException(); }
@@ -118,7 +113,7 @@ namespace Microsoft.Web.WebView2.Core
             return Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath).TrimStart('/'));
         }
 
-        // Page side: the response the page gets, or null where the runtime would fetch it itself.
+        // Page side: null where the runtime would fetch it itself.
         public CoreWebView2WebResourceResponse Request(string uri)
         {
             if (filters.Exists(f => Regex.IsMatch(uri, f)))
@@ -131,7 +126,7 @@ namespace Microsoft.Web.WebView2.Core
             return File.Exists(file) ? new CoreWebView2WebResourceResponse { Content = File.OpenRead(file), StatusCode = 200, ReasonPhrase = "OK" } : null;
         }
 
-        // Page side: true when the frame navigates.
+        // Page side.
         public bool NavigateFrame(string uri)
         {
             var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
@@ -139,7 +134,6 @@ namespace Microsoft.Web.WebView2.Core
             return !e.Cancel;
         }
 
-        // Page side: true when the request was handled, so that the runtime opens no window.
         public bool OpenWindow()
         {
             var e = new CoreWebView2NewWindowRequestedEventArgs();
@@ -147,7 +141,6 @@ namespace Microsoft.Web.WebView2.Core
             return e.Handled;
         }
 
-        // Page side: true when the launch of the external program was cancelled.
         public bool LaunchExternalUri()
         {
             var e = new CoreWebView2LaunchingExternalUriSchemeEventArgs();
@@ -155,7 +148,6 @@ namespace Microsoft.Web.WebView2.Core
             return e.Cancel;
         }
 
-        // Page side: the state the handler set.
         public CoreWebView2PermissionState RequestPermission()
         {
             var e = new CoreWebView2PermissionRequestedEventArgs();
@@ -163,7 +155,7 @@ namespace Microsoft.Web.WebView2.Core
             return e.State;
         }
 
-        // Page side: the path written, or null when the download was cancelled.
+        // Page side: null when cancelled.
         public async Task<string> Download(string uri, string suggestedFilePath, byte[] content)
         {
             var e = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = new CoreWebView2DownloadOperation { Uri = uri }, ResultFilePath = suggestedFilePath };
@@ -174,7 +166,6 @@ namespace Microsoft.Web.WebView2.Core
             return e.ResultFilePath;
         }
 
-        // Page side: the page enters (true) or leaves full screen.
         public void SetFullScreenElement(bool value)
         {
             if (ContainsFullScreenElement == value) { return; }
@@ -182,14 +173,13 @@ namespace Microsoft.Web.WebView2.Core
             ContainsFullScreenElementChanged?.Invoke(this, null);
         }
 
-        // Page side: a browser process fails in the given way.
         public void FailProcess(CoreWebView2ProcessFailedKind kind)
         {
             ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = kind });
         }
     }
 
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { Deny }
     public enum CoreWebView2WebResourceContext { All }
     public enum CoreWebView2WebResourceRequestSourceKinds { All = 0xFFFF }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
