@@ -25,7 +25,7 @@ internal sealed class NorthlightCup : Form
     private const string RuntimeUrl = "https://developer.microsoft.com/microsoft-edge/webview2/#download";
     private const string Instance = @"Local\LanraVio.NorthlightCup";
     private readonly WebView2 browser;
-    private FormWindowState lastWindow;
+    private FormWindowState lastState;
     private Rectangle lastBounds;
     private bool fullScreen;
     private bool failed;
@@ -138,7 +138,7 @@ internal sealed class NorthlightCup : Form
         if (value)
         {
             Screen screen = Screen.FromControl(this);
-            lastWindow = WindowState;
+            lastState = WindowState;
             // When the window is maximized, RestoreBounds holds its normal-size rectangle, so
             // leaving full screen restores both that size and the maximized state.
             lastBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
@@ -152,7 +152,7 @@ internal sealed class NorthlightCup : Form
         {
             FormBorderStyle = FormBorderStyle.Sizable;
             Bounds = lastBounds;
-            WindowState = lastWindow;
+            WindowState = lastState;
         }
     }
 
